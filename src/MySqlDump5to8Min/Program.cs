@@ -121,8 +121,7 @@ namespace MySqlDump5to8Min {
         }
 
         /// <summary>
-        /// Builds the script lines in a local list and returns true; the list is not written
-        /// anywhere.
+        /// Writes the schema script to standard output, for the mysql client, and returns true.
         /// </summary>
         private static bool MkSchema(string nomeSchema) { 
             
@@ -134,6 +133,7 @@ namespace MySqlDump5to8Min {
             lstscript.Add($"GRANT ALTER, ALTER ROUTINE, CREATE, CREATE ROUTINE, CREATE TABLESPACE, CREATE TEMPORARY TABLES, CREATE USER, CREATE VIEW, DELETE, DROP, EVENT, EXECUTE, FILE, INDEX, INSERT, LOCK TABLES, PROCESS, REFERENCES, RELOAD, REPLICATION CLIENT, REPLICATION SLAVE, SELECT, SHOW DATABASES, SHOW VIEW, SHUTDOWN, SUPER, TRIGGER, UPDATE ON *.* TO 'dbadmin8'@'%' WITH GRANT OPTION;");
             lstscript.Add($"FLUSH PRIVILEGES;");
             lstscript.Add($"SET innodb_lock_wait_timeout = 900;");
+            lstscript.ForEach(i => Console.WriteLine(i));
         
         return true;
         }

@@ -125,6 +125,18 @@ namespace MySqlDump5to8.Tests {
         }
 
         [Fact]
+        public void MkSchema_WritesSchemaScriptOnStdout() {
+            var (code, output, _) = Run("-mkSchema:shop", "");
+            var lines = Lines(output);
+            Assert.Equal(0, code);
+            Assert.Equal(6, lines.Count);
+            Assert.Equal("SET NAMES `utf8mb4` COLLATE `utf8mb4_bin`;", lines[0]);
+            Assert.Equal("CREATE DATABASE IF NOT EXISTS `shop` DEFAULT CHARSET=utf8mb4 DEFAULT COLLATE utf8mb4_bin;", lines[1]);
+            Assert.Equal("USE `shop`;", lines[2]);
+            Assert.Equal("SET innodb_lock_wait_timeout = 900;", lines[5]);
+        }
+
+        [Fact]
         public void Log_HoldsCommandLineAndTableHeaders_PreviousKept() {
             string dir = Directory.CreateTempSubdirectory().FullName;
             Run("min", Dump, dir);
