@@ -35,7 +35,7 @@ namespace MySqlDump5to8Min {
                     schemaName = schemaName.Substring(10).Trim();
                 }
          
-                // reportSize is read but not passed to the conversion.
+                // With -cv0 the conversion reports its line count on standard error.
                 bool reportSize = args.Any(i => i.StartsWith("-cv0", StringComparison.CurrentCultureIgnoreCase));
                 
                 WriteLog("Console.IsInputRedirected=" + Console.IsInputRedirected);
@@ -51,7 +51,7 @@ namespace MySqlDump5to8Min {
                     var hpc = new mySqlVersionsConverter();
                     // The command is always args[0], so it must come before -file; any other first
                     // argument, including an option, selects the utf8mb4 conversion.
-                    ret = EseguiConversione((args.Length > 0)? args[0] : string.Empty, sr, sw);
+                    ret = EseguiConversione((args.Length > 0)? args[0] : string.Empty, sr, sw, reportSize);
                     sw.Flush();
                     WriteLog("Conversion completed");
                 }
@@ -59,7 +59,7 @@ namespace MySqlDump5to8Min {
                     StreamReader sr = new StreamReader(fname, Encoding.UTF8);
                     StreamWriter sw = new StreamWriter(Console.OpenStandardOutput());
                     var hpc = new mySqlVersionsConverter();
-                    ret = EseguiConversione((args.Length > 0) ? args[0] : string.Empty, sr, sw);
+                    ret = EseguiConversione((args.Length > 0) ? args[0] : string.Empty, sr, sw, reportSize);
                     // Only the file reader is closed here; standard input and output stay open and
                     // the writer is only flushed so the piped client receives every line.
                     sr.Close();
@@ -101,23 +101,32 @@ namespace MySqlDump5to8Min {
         /// Maps the command, compared case-insensitively, to a conversion type; anything other than
         /// "min" or "to8" falls through to utf8mb4. Version checking is always disabled here.
         /// </summary>
-        private static int EseguiConversione(string cmd, StreamReader sr, StreamWriter sw) {
+        private static int EseguiConversione(string cmd, StreamReader sr, StreamWriter sw, bool reportSize) {
             string msg;
             int ret;
+            ReportInfoStop extCall = reportSize ? ReportToConsole : (ReportInfoStop)null;
             var msqlc = new MySqlDump5to8.mySqlVersionsConverter();
             if (!string.IsNullOrWhiteSpace(cmd) && string.Compare(cmd, "min", true) == 0) {
-                ret = (msqlc.Convert(MySqlDump5to8.ConversionType.Minimal56To8Dump, sr, sw, null, WriteLog, false, out msg)) ? 0 : 4;
+                ret = (msqlc.Convert(MySqlDump5to8.ConversionType.Minimal56To8Dump, sr, sw, extCall, WriteLog, false, out msg)) ? 0 : 4;
             }
             else {
                 if (!string.IsNullOrWhiteSpace(cmd) && string.Compare(cmd, "to8", true) == 0) {
-                    ret = (msqlc.Convert(MySqlDump5to8.ConversionType.ToUtf8, sr, sw, null, WriteLog, false, out msg)) ? 0 : 7;
+                    ret = (msqlc.Convert(MySqlDump5to8.ConversionType.ToUtf8, sr, sw, extCall, WriteLog, false, out msg)) ? 0 : 7;
                 }
                 else {
-                    ret = (msqlc.Convert(MySqlDump5to8.ConversionType.ToUtf8mb4, sr, sw, null, WriteLog, false, out msg)) ? 0 : 5;
+                    ret = (msqlc.Convert(MySqlDump5to8.ConversionType.ToUtf8mb4, sr, sw, extCall, WriteLog, false, out msg)) ? 0 : 5;
                 }
             }
 
             return ret;
+        }
+
+        /// <summary>
+        /// Progress report for -cv0: standard error, since standard output carries the dump.
+        /// </summary>
+        private static int ReportToConsole(string msg) {
+            Console.Error.Write(msg);
+            return 0;
         }
 
         /// <summary>

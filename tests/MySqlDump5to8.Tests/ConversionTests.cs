@@ -105,6 +105,14 @@ namespace MySqlDump5to8.Tests {
         }
 
         [Fact]
+        public void Cv0_ReportsLineCountOnStderr_SameDump() {
+            var (code, output, stderr) = Run("tomb4 -cv0", Dump);
+            Assert.Equal(0, code);
+            Assert.Matches(@"^\d+$", stderr);
+            Assert.Equal(Run("tomb4", Dump).stdout, output);
+        }
+
+        [Fact]
         public void FileOption_ConvertsLikeStdin_MissingFileExits1() {
             string dir = Directory.CreateTempSubdirectory().FullName;
             var fromFile = RunInTerminal("tomb4 -file:" + DumpPath, dir);
