@@ -104,7 +104,7 @@ namespace MySqlDump5to8Min {
         private static int EseguiConversione(string cmd, StreamReader sr, StreamWriter sw, bool reportSize) {
             string msg;
             int ret;
-            ReportInfoStop extCall = reportSize ? ReportToConsole : (ReportInfoStop)null;
+            ReportInfoStop extCall = reportSize ? ReportToConsole : null;
             var msqlc = new MySqlDump5to8.mySqlVersionsConverter();
             if (!string.IsNullOrWhiteSpace(cmd) && string.Compare(cmd, "min", true) == 0) {
                 ret = (msqlc.Convert(MySqlDump5to8.ConversionType.Minimal56To8Dump, sr, sw, extCall, WriteLog, false, out msg)) ? 0 : 4;
