@@ -94,8 +94,9 @@ namespace MySqlDump5to8 {
             }
 
             // Each dropped table is skipped from its own "Table structure" comment to the next
-            // table's one, so its data and everything before the next comment header are removed
-            // too. The prefix match also covers names that only start with the table name.
+            // comment header that is not its own (table, view, routines...) or to the closing
+            // restore statements, so its data and triggers are removed too. The prefix match
+            // also covers names that only start with the table name.
             switch (stat.net_updateEvents) {
                 case ModifierStatus.Before:
                 case ModifierStatus.After:
@@ -107,7 +108,8 @@ namespace MySqlDump5to8 {
 
                 case ModifierStatus.Inside:
                     if (!inLine.StartsWith(@"-- Table structure for table `net_updateevents")) {
-                        if (inLine.StartsWith(@"-- Table structure for table `")) {
+                        if (inLine.StartsWith(@"-- ") && !inLine.Contains(@"table `net_updateevents") ||
+                            inLine.StartsWith(@"/*!") && inLine.Contains(@"=@OLD_")) {
                             stat.net_updateEvents = ModifierStatus.After;
                         }
                     }
@@ -129,7 +131,8 @@ namespace MySqlDump5to8 {
 
                 case ModifierStatus.Inside:
                     if (!inLine.StartsWith(@"-- Table structure for table `net_updateeventsqueue")) {
-                        if (inLine.StartsWith(@"-- Table structure for table `")) {
+                        if (inLine.StartsWith(@"-- ") && !inLine.Contains(@"table `net_updateeventsqueue") ||
+                            inLine.StartsWith(@"/*!") && inLine.Contains(@"=@OLD_")) {
                             stat.net_updateeventsqueue = ModifierStatus.After;
                         }
                     }
@@ -152,7 +155,8 @@ namespace MySqlDump5to8 {
 
                 case ModifierStatus.Inside:
                     if (!inLine.StartsWith(@"-- Table structure for table `avedsb")) {
-                        if (inLine.StartsWith(@"-- Table structure for table `")) {
+                        if (inLine.StartsWith(@"-- ") && !inLine.Contains(@"table `avedsb") ||
+                            inLine.StartsWith(@"/*!") && inLine.Contains(@"=@OLD_")) {
                             stat.avedsb = ModifierStatus.After;
                         }
                     }

@@ -29,8 +29,8 @@ namespace MySqlDump5to8 {
                 return true; 
             }
 
-            // Lines over 1000 characters, such as long INSERT data lines, are left unconverted.
-            if (outLine.Length > 1000) {
+            // INSERT data lines and other lines over 1000 characters are left unconverted.
+            if (outLine.Length > 1000 || outLine.StartsWith("INSERT ")) {
                 return true;
             }
 

@@ -26,8 +26,8 @@ namespace MySqlDump5to8 {
                 return true;
             }
 
-            // Long lines such as bulk INSERT rows are written as they are.
-            if (outLine.Length > 1000) {
+            // INSERT data rows and other long lines are written as they are.
+            if (outLine.Length > 1000 || outLine.StartsWith("INSERT ")) {
                 return true;
             }
 

@@ -70,12 +70,17 @@ namespace MySqlDump5to8.Tests {
                 ") ENGINE=InnoDB DEFAULT CHARSET=utf8", ";", "INSERT INTO `orders` VALUES (1,'a','b');",
                 "DELIMITER ;;",
                 "/*!50003 CREATE*/ /*!50017 DEFINER=`root`@`localhost`*/ /*!50003 TRIGGER `orders_bi` BEFORE INSERT ON `orders` FOR EACH ROW SET NEW.id = NEW.id */;;",
-                "DELIMITER ;", "DELIMITER ;;", "CREATE DEFINER=`root`@`localhost` PROCEDURE `p1`()", "BEGIN",
+                "DELIMITER ;", "", "--", "-- Dumping routines for database 'shop'", "--",
+                "DELIMITER ;;", "CREATE DEFINER=`root`@`localhost` PROCEDURE `p1`()", "BEGIN",
                 "SELECT 1;", "END ;;", "DELIMITER ;",
                 "/*!40101 SET CHARACTER_SET_CLIENT=@OLD_CHARACTER_SET_CLIENT */;", "", "-- Dump completed", ""
             };
             Assert.Equal(0, code);
             Assert.Equal(expected, output.Split('\n'));
+
+            // Una tabella eliminata seguita solo dai ripristini finali non li toglie.
+            string tail = Dump.Remove(Dump.IndexOf("--\n-- Dumping routines")) + "/*!40103 SET TIME_ZONE=@OLD_TIME_ZONE */;\n";
+            Assert.EndsWith("DELIMITER ;\n\n--\n/*!40103 SET TIME_ZONE=@OLD_TIME_ZONE */;\n", Run("min", tail).stdout);
         }
 
         [Fact]
