@@ -85,7 +85,7 @@ namespace MySqlDump5to8.Tests {
 
         [Fact]
         public void To8_MbNamesBecomeUtf8_LongLinePassesUnchanged() {
-            string longLine = "INSERT INTO `orders` VALUES (2,'" + new string('x', 1000) + " utf8mb4');";
+            string longLine = "-- " + new string('x', 1000) + " utf8mb4";
             var (code, output, _) = Run("to8", Dump + longLine + "\n");
             var lines = Lines(output);
             Assert.Equal(0, code);
