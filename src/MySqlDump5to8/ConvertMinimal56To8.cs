@@ -231,7 +231,7 @@ namespace MySqlDump5to8 {
 
                     if (pos >= 0  || inLine.Length <= 0) {
                         stat.alterDbPrologo = ModifierStatus.After;
-                        stat.alterDbEpilologo = ModifierStatus.Before;
+                        stat.alterDbEpilogo = ModifierStatus.Before;
                         if (pos >= 0) {
                             consumed = true; // devo trasformarla
                         }
@@ -248,18 +248,18 @@ namespace MySqlDump5to8 {
             }
 
             // Fine epilogo Alter database
-            switch (stat.alterDbEpilologo) {
+            switch (stat.alterDbEpilogo) {
                 case ModifierStatus.Before:
                     if (stat.alterDbPrologo == ModifierStatus.After) {
                         if (inLine.StartsWith("/*!50003 SET sql_mode              = @saved_sql_mode")) {
-                            stat.alterDbEpilologo = ModifierStatus.Inside;
+                            stat.alterDbEpilogo = ModifierStatus.Inside;
                         }
                     }
                     break;
 
                 case ModifierStatus.Inside:
                     if (inLine.StartsWith("ALTER DATABASE `")) {
-                        stat.alterDbEpilologo = ModifierStatus.After;
+                        stat.alterDbEpilogo = ModifierStatus.After;
                         stat.alterDbPrologo = ModifierStatus.Before; // sono in un alter database successivo
                         consumed = true; // devo trasformarla;
                     }
@@ -267,8 +267,8 @@ namespace MySqlDump5to8 {
                     break;
             }
 
-            if (stat.alterDbEpilologo == ModifierStatus.Inside ||
-                stat.alterDbEpilologo == ModifierStatus.After & consumed) {
+            if (stat.alterDbEpilogo == ModifierStatus.Inside ||
+                stat.alterDbEpilogo == ModifierStatus.After & consumed) {
                 outLine = null;
                 return true;
             }
@@ -276,8 +276,8 @@ namespace MySqlDump5to8 {
             pos = -1;
             // Drops any line starting with one of the saved character set or sql_mode statements
             // listed in the constructor.
-            foreach (var all in cs_coll) {
-                if (inLine.StartsWith(all)) {
+            foreach (var prefix in cs_coll) {
+                if (inLine.StartsWith(prefix)) {
                     pos = 0;
                     break;
                 }

@@ -140,7 +140,7 @@ namespace MySqlDump5to8 {
         /// <summary>
         /// Stato di elaborazione use database(epilogo)
         /// </summary>
-        public ModifierStatus alterDbEpilologo = ModifierStatus.Before;
+        public ModifierStatus alterDbEpilogo = ModifierStatus.Before;
 
         /// <summary>
         /// Tipo di query corrente
