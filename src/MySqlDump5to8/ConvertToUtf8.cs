@@ -16,8 +16,6 @@ namespace MySqlDump5to8 {
         public new bool ConvertLine(string inLine, out string outLine, ConvStatus stat) {
             // Runs the base filter first, so dropped lines and the version failure pass through
             // unchanged.
-            outLine = null;
-
             bool rett= base.ConvertLine(inLine, out outLine, stat);
             if(!rett) { return false; }
 
@@ -42,10 +40,8 @@ namespace MySqlDump5to8 {
         /// Maps both utf8mb3 and utf8mb4 names to utf8; e.g. "utf8mb4_bin" becomes "utf8_bin".
         /// </summary>
         private bool ReplaceUtf(ref string outLine) {
-            string down = outLine;
-            down = down.Replace("utf8mb3", "utf8");
-            down = down.Replace("utf8mb4", "utf8");
-            outLine = down;
+            outLine = outLine.Replace("utf8mb3", "utf8");
+            outLine = outLine.Replace("utf8mb4", "utf8");
 
             return true;
         }

@@ -13,8 +13,6 @@ namespace MySqlDump5to8 {
         /// <param name="stat">stato elaborazione globale</param>
         /// <returns></returns>
         public new bool ConvertLine(string inLine, out string outLine, ConvStatus stat) {
-            outLine = null;
-
             bool rett = base.ConvertLine(inLine, out outLine, stat);
             if (!rett) { return false; }
 
@@ -32,7 +30,7 @@ namespace MySqlDump5to8 {
             }
 
             // The result is ignored; the line is passed on whatever it returns.
-            rett = ReplaceUtf(ref outLine);
+            ReplaceUtf(ref outLine);
             return true;
         }
 
@@ -45,12 +43,10 @@ namespace MySqlDump5to8 {
             if (outLine == null) {
                 return false;
             }
-            string down = outLine;
-            down = down.Replace("utf8mb3", "utf0mb4");
-            down = down.Replace("utf8mb4","utf0mb4");
-            down = down.Replace("utf8", "utf8mb4");
-            down=down.Replace("utf0mb4", "utf8mb4");
-            outLine = down;
+            outLine = outLine.Replace("utf8mb3", "utf0mb4");
+            outLine = outLine.Replace("utf8mb4","utf0mb4");
+            outLine = outLine.Replace("utf8", "utf8mb4");
+            outLine = outLine.Replace("utf0mb4", "utf8mb4");
 
             return true;
         }

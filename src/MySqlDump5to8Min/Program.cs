@@ -48,7 +48,6 @@ namespace MySqlDump5to8Min {
                     Console.InputEncoding = Encoding.UTF8;
                     StreamReader sr = new StreamReader(Console.OpenStandardInput());
                     StreamWriter sw = new StreamWriter(Console.OpenStandardOutput());
-                    var hpc = new mySqlVersionsConverter();
                     // The command is always args[0], so it must come before -file; any other first
                     // argument, including an option, selects the utf8mb4 conversion.
                     ret = EseguiConversione((args.Length > 0)? args[0] : string.Empty, sr, sw, reportSize);
@@ -58,7 +57,6 @@ namespace MySqlDump5to8Min {
                 else if (fname != null) {
                     StreamReader sr = new StreamReader(fname, Encoding.UTF8);
                     StreamWriter sw = new StreamWriter(Console.OpenStandardOutput());
-                    var hpc = new mySqlVersionsConverter();
                     ret = EseguiConversione((args.Length > 0) ? args[0] : string.Empty, sr, sw, reportSize);
                     // Only the file reader is closed here; standard input and output stay open and
                     // the writer is only flushed so the piped client receives every line.
